@@ -326,7 +326,7 @@ namespace ReversibleMosaic
             int minColIndex = 0, minRowIndex = 0;
             int maxColIndex = 0, maxRowIndex = 0;
 
-            for (int x = 10; x < width - 10; x++)
+            for (int x = 10; x <= width - 10; x++)
             {
                 diffCol[x] = sumCol[x] - sumCol[x - 1];
                 if (diffCol[x] < minColValue)
@@ -342,7 +342,7 @@ namespace ReversibleMosaic
                 }
             }
 
-            for (int y = 10; y < height - 10; y++)
+            for (int y = 10; y <= height - 10; y++)
             {
                 diffRow[y] = sumRow[y] - sumRow[y - 1];
                 if (diffRow[y] < minRowValue)
@@ -545,6 +545,7 @@ namespace ReversibleMosaic
                     bmpMosaic = new BitmapImage(new Uri(openFileDialog.FileName, UriKind.Absolute));
 
                     image.Source = bmpMosaic;
+                    UpdateLayout();
 
                     rectMosaic.X = -1;
 
