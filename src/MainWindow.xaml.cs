@@ -264,6 +264,7 @@ namespace ReversibleMosaic
             int.TryParse(strs[1], out y);
             int.TryParse(strs[2], out w);
             int.TryParse(strs[3], out h);            
+            if (w < 0 || h < 0 || y < 0 || w > bmpMosaic.PixelWidth - x || h > bmpMosaic.PixelHeight - y) return new Rect(-1, -1, 0, 0);
             
             Rect rect = new Rect(x, y, w, h);
             return rect;
@@ -655,6 +656,7 @@ namespace ReversibleMosaic
                 int.TryParse(strs[1], out y);
                 int.TryParse(strs[2], out w);
                 int.TryParse(strs[3], out h);
+                if (w < 0 || h < 0 || (x >= 0 && (y < 0 || w > bmpMosaic.PixelWidth - x || h > bmpMosaic.PixelHeight - y))) return;
                 rectMosaic = new Rect(x, y, w, h);
                 MosaicToOrigin();
             }
