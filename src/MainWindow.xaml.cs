@@ -433,7 +433,7 @@ namespace ReversibleMosaic
                     }
             }
             
-            bmpProcessed = CreateBmp(bs, bmp.Format.BitsPerPixel, bmp.PixelWidth, bmp.PixelHeight, stride);
+            bmpProcessed = CreateBmp(bs, bmp.Format.BitsPerPixel, bmp.PixelWidth, bmp.PixelHeight, stride, bmp.Format, bmp.Palette);
 
             image.Source = bmpProcessed;
         }
@@ -518,7 +518,7 @@ namespace ReversibleMosaic
                     }
             }
 
-            bmpOrigin = CreateBmp(bs, bmp.Format.BitsPerPixel, bmp.PixelWidth, bmp.PixelHeight, stride);
+            bmpOrigin = CreateBmp(bs, bmp.Format.BitsPerPixel, bmp.PixelWidth, bmp.PixelHeight, stride, bmp.Format, bmp.Palette);
 
             if (checkAutoDecode.IsChecked == true)
             {
@@ -576,15 +576,15 @@ namespace ReversibleMosaic
         }
 
 
-        BitmapSource CreateBmp(byte[] data, int bitsPerPixel, int pixelWidth, int pixelHeight, int stride)
+        BitmapSource CreateBmp(byte[] data, int bitsPerPixel, int pixelWidth, int pixelHeight, int stride, PixelFormat format, BitmapPalette palette)
         {
             BitmapSource bmp = null;
             if (bitsPerPixel == 1) bmp = BitmapSource.Create(pixelWidth, pixelHeight, 0, 0, PixelFormats.BlackWhite, null, data, stride);
             if (bitsPerPixel == 2) bmp = BitmapSource.Create(pixelWidth, pixelHeight, 0, 0, PixelFormats.Gray2, null, data, stride);
-            if (bitsPerPixel == 8) bmp = BitmapSource.Create(pixelWidth, pixelHeight, 0, 0, PixelFormats.Gray8, null, data, stride);
+            if (bitsPerPixel == 8) bmp = BitmapSource.Create(pixelWidth, pixelHeight, 0, 0, format, palette, data, stride);
             if (bitsPerPixel == 16) bmp = BitmapSource.Create(pixelWidth, pixelHeight, 0, 0, PixelFormats.Gray16, null, data, stride);
             if (bitsPerPixel == 24) bmp = BitmapSource.Create(pixelWidth, pixelHeight, 0, 0, PixelFormats.Bgr24, null, data, stride);
-            if (bitsPerPixel == 32) bmp = BitmapSource.Create(pixelWidth, pixelHeight, 0, 0, PixelFormats.Bgr32, null, data, stride);
+            if (bitsPerPixel == 32) bmp = BitmapSource.Create(pixelWidth, pixelHeight, 0, 0, format, null, data, stride);
             if (bitsPerPixel == 48) bmp = BitmapSource.Create(pixelWidth, pixelHeight, 0, 0, PixelFormats.Rgb48, null, data, stride);
 
             return bmp;
