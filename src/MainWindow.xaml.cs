@@ -275,11 +275,12 @@ namespace ReversibleMosaic
             Rect rect = GetCustomRect();
             if (rect.X >= 0) return rect;
 
-            int stride = bmp.Format.BitsPerPixel * bmp.PixelWidth / 8;
+            int stride = (bmp.Format.BitsPerPixel * bmp.PixelWidth + 7) / 8;
             byte[] bs = new byte[bmp.PixelHeight * stride];
             bmp.CopyPixels(bs, stride, 0);
 
             int bytesPerPixel = bmp.Format.BitsPerPixel / 8;
+            if (bytesPerPixel == 0) return new Rect(0, 0, 0, 0);
 
             int width = bmp.PixelWidth;
             int height = bmp.PixelHeight;            
@@ -375,7 +376,7 @@ namespace ReversibleMosaic
 
             BitmapSource bmp = bmpOrigin;            
 
-            int stride = bmp.Format.BitsPerPixel * bmp.PixelWidth / 8;
+            int stride = (bmp.Format.BitsPerPixel * bmp.PixelWidth + 7) / 8;
             byte[] bs = new byte[bmp.PixelHeight * stride];
             bmp.CopyPixels(bs, stride, 0);
 
@@ -453,7 +454,7 @@ namespace ReversibleMosaic
 
             if (bmp == null) return;
 
-            int stride = bmp.Format.BitsPerPixel * bmp.PixelWidth / 8;
+            int stride = (bmp.Format.BitsPerPixel * bmp.PixelWidth + 7) / 8;
             byte[] bs = new byte[bmp.PixelHeight * stride];
             bmp.CopyPixels(bs, stride, 0);
 
