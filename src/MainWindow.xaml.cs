@@ -391,7 +391,7 @@ namespace ReversibleMosaic
 
             ulong.TryParse(password.Password, out seed);                        
 
-            int bpp = bmp.Format.BitsPerPixel / 8;
+            int bytesPerPixel = bmp.Format.BitsPerPixel / 8;
 
             foreach (Rect rect in lstStroke)
             {
@@ -403,32 +403,32 @@ namespace ReversibleMosaic
 
                 textMosaicRect.Text = rectX1.ToString() + "," + rectY1.ToString() + "," + (rectX2 - rectX1).ToString() + "," + (rectY2 - rectY1).ToString();
 
-                byte[] bsRject = new byte[(rectY2 - rectY1) * (rectX2 - rectX1) * bpp];
+                byte[] bsRect = new byte[(rectY2 - rectY1) * (rectX2 - rectX1) * bytesPerPixel];
 
                 int cnt2 = 0;
                 for (int y = rectY1; y < rectY2; y++)
                     for (int x = rectX1; x < rectX2; x++)
                     {
-                        int cnt = (bmp.PixelWidth * y + x) * bpp;
-                        for (int k = 0; k < bpp; k++)
+                        int cnt = (bmp.PixelWidth * y + x) * bytesPerPixel;
+                        for (int k = 0; k < bytesPerPixel; k++)
                         {
-                            bsRject[cnt2] = bs[cnt + k];
+                            bsRect[cnt2] = bs[cnt + k];
                             cnt2++;
                         }
                     }
 
                 List<int> lstIndex = getRandomSequence(seed, (rectY2 - rectY1) * (rectX2 - rectX1));
 
-                bsRject = randomSwap(bsRject, lstIndex, bmp.Format.BitsPerPixel);
+                bsRect = randomSwap(bsRect, lstIndex, bmp.Format.BitsPerPixel);
 
                 cnt2 = 0;
                 for (int y = rectY1; y < rectY2; y++)
                     for (int x = rectX1; x < rectX2; x++)
                     {
-                        int cnt = (bmp.PixelWidth * y + x) * bpp;
-                        for (int k = 0; k < bpp; k++)
+                        int cnt = (bmp.PixelWidth * y + x) * bytesPerPixel;
+                        for (int k = 0; k < bytesPerPixel; k++)
                         {
-                            bs[cnt + k] = bsRject[cnt2];
+                            bs[cnt + k] = bsRect[cnt2];
                             cnt2++;
                         }
                     }
