@@ -67,7 +67,7 @@ namespace ReversibleMosaic
 
                 for (int j = 0; j < bytesPerPixel; j++)
                 {
-                    bsOut[i + j] = (byte)bs[n * bytesPerPixel + j];
+                    bsOut[i + j] = bs[n * bytesPerPixel + j];
                 }
 
                 i += bytesPerPixel;

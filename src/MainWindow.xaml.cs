@@ -245,8 +245,8 @@ namespace ReversibleMosaic
             oriPX = Math.Min(bmpOrigin.PixelWidth - 10, Math.Max(10, oriPX));
             oriPY = Math.Min(bmpOrigin.PixelHeight - 10, Math.Max(10, oriPY));
 
-            oriPX = (double)oriPX / ratioX;
-            oriPY = (double)oriPY / ratioY;
+            oriPX = oriPX / ratioX;
+            oriPY = oriPY / ratioY;
 
             return new Point(oriPX, oriPY);
         }
@@ -266,8 +266,7 @@ namespace ReversibleMosaic
             int.TryParse(strs[3], out h);            
             if (w < 0 || h < 0 || y < 0 || w > bmpMosaic.PixelWidth - x || h > bmpMosaic.PixelHeight - y) return new Rect(-1, -1, 0, 0);
             
-            Rect rect = new Rect(x, y, w, h);
-            return rect;
+            return new Rect(x, y, w, h);
         }
 
         private Rect GetMosaicRect(BitmapSource bmp)
@@ -366,8 +365,7 @@ namespace ReversibleMosaic
             maxRowIndex = Math.Min(height - 1, Math.Max(0, maxRowIndex));
             minRowIndex = Math.Min(height - 1, Math.Max(maxRowIndex, minRowIndex));
 
-            Rect rt = new Rect(maxColIndex, maxRowIndex, minColIndex - maxColIndex, minRowIndex - maxRowIndex);
-            return rt;            
+            return new Rect(maxColIndex, maxRowIndex, minColIndex - maxColIndex, minRowIndex - maxRowIndex);
         }
 
         private void EditMosaic()
@@ -380,8 +378,8 @@ namespace ReversibleMosaic
             byte[] bs = new byte[bmp.PixelHeight * stride];
             bmp.CopyPixels(bs, stride, 0);
 
-            double ratioX = (double)bmp.PixelWidth / inkCanvas.ActualWidth;
-            double ratioY = (double)bmp.PixelHeight / inkCanvas.ActualHeight;
+            double ratioX = bmp.PixelWidth / inkCanvas.ActualWidth;
+            double ratioY = bmp.PixelHeight / inkCanvas.ActualHeight;
             
             ulong seed = 123456;//cipher
             if (password.Password.Length == 0)
@@ -458,8 +456,8 @@ namespace ReversibleMosaic
             byte[] bs = new byte[bmp.PixelHeight * stride];
             bmp.CopyPixels(bs, stride, 0);
 
-            double ratioX = (double)bmp.PixelWidth / inkCanvas.ActualWidth;
-            double ratioY = (double)bmp.PixelHeight / inkCanvas.ActualHeight;
+            double ratioX = bmp.PixelWidth / inkCanvas.ActualWidth;
+            double ratioY = bmp.PixelHeight / inkCanvas.ActualHeight;
             
             inkCanvas.Strokes.Clear();
             lstStroke.Clear();
