@@ -528,8 +528,8 @@ namespace ReversibleMosaic
             EditMosaic();
         }
 
-        private void RemoveMosaic()        {
-
+        private void RemoveMosaic()
+        {
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.Filter = "*.png;*.tif|*.png;*.tif";
             if (openFileDialog.ShowDialog() == true)
